@@ -1,0 +1,82 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Serv {
+    public class FPTcpServ {
+        private Socket sock;
+        private TcpServerEventDlgt listner;
+        private bool running;
+
+        public FPTcpServ() {
+        }
+
+        public event TcpServerEventDlgt Connected {
+            add {
+                lock (this) {
+                    listner += value;
+                }
+            }
+            remove {
+                lock (this) {
+                    listner -= value;
+                }
+            }
+        }
+
+        public bool Running {
+            get { return running; }
+        }
+
+        private void setRunning(bool val) {
+            running = val;
+        }
+
+        public void Start(int port) {
+            if (Running)
+                throw new Exception("server already running");
+            var endPoint = new IPEndPoint(IPAddress.Any, port);
+            sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            sock.Bind(endPoint);
+            sock.Listen(10);
+            sock.BeginAccept(AcceptConnection, null);
+            setRunning(true);
+        }
+
+        public void Stop() {
+            if (!Running) {
+                throw new Exception("server not running");
+            }
+            sock.Close();
+            setRunning(false);
+        }
+
+        /// <summary>
+        /// Runs once per accepted client. The next accept is started before listeners are called,
+        /// so a slow handler does not hold up later connections.
+        /// </summary>
+        protected void AcceptConnection(IAsyncResult res) {
+            try {
+                Socket clientSock;
+                // This is the same lock the event add and remove use.
+                lock (this) {
+                    if (sock == null)
+                        return;
+                    clientSock = sock.EndAccept(res);
+                    sock.BeginAccept(AcceptConnection, null);
+                }
+
+                // With no subscriber, the client connection is closed at once instead of being
+                // left open.
+                if (listner == null)
+                    clientSock.Close();
+                else
+                    listner(this, clientSock);
+            } catch (ObjectDisposedException) {
+                return;
+            }
+        }
+
+        public delegate void TcpServerEventDlgt(object sender, Socket clientSock);
+    }
+}
