@@ -74,6 +74,9 @@ namespace Serv {
                     listner(this, clientSock);
             } catch (ObjectDisposedException) {
                 return;
+            } catch (SocketException) {
+                // On some platforms a closed listening socket ends the pending accept this way.
+                return;
             }
         }
 

@@ -44,10 +44,10 @@ namespace Serv {
         }
 
         /// <summary>
-        /// Reads at most 1024 bytes in one call, so any input beyond that stays queued.
+        /// Receives until nothing is available, so all queued input is dropped.
         /// </summary>
         public void DiscardInBuffer() {
-            if (sock.Available > 0)
+            while (sock.Available > 0)
                 sock.Receive(recvBuf);
         }
 
@@ -61,18 +61,18 @@ namespace Serv {
 
         /// <summary>
         /// Polls Available every 50 ms until ReadTimeout milliseconds have passed, so the wait can
-        /// run up to one sleep longer. A ReadTimeout of zero or less throws at once without
-        /// checking.
+        /// run up to one sleep longer. Available is checked at least once, even when ReadTimeout
+        /// is zero or less.
         /// </summary>
         public int ReadByte() {
             var start = DateTime.Now;
-            while ((DateTime.Now - start).TotalMilliseconds < ReadTimeout) {
+            do {
                 if (sock.Available > 0) {
                     return strm.ReadByte();
                 }
 
                 Thread.Sleep(50);
-            }
+            } while ((DateTime.Now - start).TotalMilliseconds < ReadTimeout);
 
             throw new TimeoutException("Tout");
         }
