@@ -37,8 +37,13 @@ namespace Serv {
                 throw new Exception("server already running");
             var endPoint = new IPEndPoint(IPAddress.Any, port);
             sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            sock.Bind(endPoint);
-            sock.Listen(10);
+            try {
+                sock.Bind(endPoint);
+                sock.Listen(10);
+            } catch {
+                sock.Close();
+                throw;
+            }
             sock.BeginAccept(AcceptConnection, null);
             setRunning(true);
         }
@@ -62,20 +67,28 @@ namespace Serv {
                 lock (this) {
                     if (sock == null)
                         return;
-                    clientSock = sock.EndAccept(res);
+                    try {
+                        clientSock = sock.EndAccept(res);
+                    } catch (SocketException e) when (e.SocketErrorCode != SocketError.OperationAborted) {
+                        // The client failed during the accept, not the listener: accept the next one.
+                        sock.BeginAccept(AcceptConnection, null);
+                        return;
+                    }
                     sock.BeginAccept(AcceptConnection, null);
                 }
 
                 // With no subscriber, the client connection is closed at once instead of being
                 // left open.
-                if (listner == null)
+                // The subscribers are read once, so a handler removed meanwhile cannot leave it null.
+                var handler = listner;
+                if (handler == null)
                     clientSock.Close();
                 else
-                    listner(this, clientSock);
+                    handler(this, clientSock);
             } catch (ObjectDisposedException) {
                 return;
             } catch (SocketException) {
-                // On some platforms a closed listening socket ends the pending accept this way.
+                // A closed listening socket ends the pending accept with OperationAborted.
                 return;
             }
         }
