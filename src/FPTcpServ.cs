@@ -5,7 +5,7 @@ using System.Net.Sockets;
 namespace Serv {
     public class FPTcpServ {
         private Socket sock;
-        private TcpServerEventDlgt listner;
+        private TcpServerEventDlgt listeners;
         private bool running;
 
         public FPTcpServ() {
@@ -14,12 +14,12 @@ namespace Serv {
         public event TcpServerEventDlgt Connected {
             add {
                 lock (this) {
-                    listner += value;
+                    listeners += value;
                 }
             }
             remove {
                 lock (this) {
-                    listner -= value;
+                    listeners -= value;
                 }
             }
         }
@@ -80,7 +80,7 @@ namespace Serv {
                 // With no subscriber, the client connection is closed at once instead of being
                 // left open.
                 // The subscribers are read once, so a handler removed meanwhile cannot leave it null.
-                var handler = listner;
+                var handler = listeners;
                 if (handler == null)
                     clientSock.Close();
                 else
