@@ -89,9 +89,9 @@ namespace Serv {
                 sock.Send(new byte[1], 0, SocketFlags.None);
                 return true;
             } catch (SocketException e) {
-                // 10035 is the Winsock would-block error. The send could not finish immediately,
-                // but the connection is still up.
-                if (e.NativeErrorCode.Equals(10035)) {
+                // Winsock's would-block error: the send could not finish immediately, but the
+                // connection is still up.
+                if (e.NativeErrorCode == (int)SocketError.WouldBlock) {
                     return true;
                 } else {
                     return false;
